@@ -48,7 +48,7 @@ public partial class GuardPanel : UserControl
 
         _policyWatcher = new JsonFileWatcher<GuardPolicyJson>(
             PolicyPaths.MachinePolicyPath,
-            pollingInterval: TimeSpan.FromSeconds(2),
+            pollInterval: TimeSpan.FromSeconds(2),
             label: "policy.json");
 
         // Prefer machine-wide ProgramData; fall back to user-home copy if
@@ -62,7 +62,7 @@ public partial class GuardPanel : UserControl
         // up until the panel is rebuilt.
         _effectiveWatcher = new JsonFileWatcher<EffectiveGuardJson>(
             effectivePath,
-            pollingInterval: TimeSpan.FromSeconds(5),
+            pollInterval: TimeSpan.FromSeconds(5),
             label: "guard-effective.json");
 
         // Watcher events are marshalled to the UI thread with Post because Render touches

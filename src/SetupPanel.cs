@@ -62,7 +62,7 @@ public partial class SetupPanel : UserControl
         new ToolDef("claude-cowork", "Claude Cowork", "Multi-agent governance for Cowork sessions", false),
         new ToolDef("cursor", "Cursor", "Observability + governance for Cursor (1.7+ hooks)", false),
         new ToolDef("copilot", "GitHub Copilot", "Observability + governance for GitHub Copilot", false),
-        new ToolDef("windsurf", "Windsurf", "Observability + governance for Windsurf", comingSoon: true),
+        new ToolDef("windsurf", "Windsurf", "Observability + governance for Windsurf", ComingSoon: true),
     };
 
     public SetupPanel()

@@ -189,7 +189,7 @@ public static class AutoInstaller
     /// other app goes through the bundled hook binary's per-app install flag.
     /// </summary>
     static bool Install(string profile) => profile switch {
-        "claude-code" => HookInstaller.Install(profile, uploadKeyKnown: true),
+        "claude-code" => HookInstaller.Install(profile, governance: true),
         "cursor" => RunBundledHook("--install-cursor"),
         "copilot" => RunBundledHook("--install-copilot"),
         "windsurf" => RunBundledHook("--install-windsurf"),

@@ -104,9 +104,9 @@ public partial class ActivityPanel : UserControl
 
         if (incoming.Count == 0) return;
 
-        // Sort incoming by sort key (ts) descending so newer events go on top
-        // when many arrive inside one 2s window.
-        incoming.Sort((a, b) => b.SortKey.CompareTo(a.SortKey));
+        // Sort incoming by sort key (ts) ascending: each row is inserted at the top, so the
+        // newest one ends up first when many arrive inside one 2s window.
+        incoming.Sort((a, b) => a.SortKey.CompareTo(b.SortKey));
 
         foreach (var row in incoming)
         {

@@ -18,10 +18,7 @@ public sealed record ProfileInfo(string Name, string ApiKey, string ApiUrl, stri
 public static class ConfigWriter
 {
     // Computed per call, not cached, so a changed HOME (tests, another user profile) is honoured.
-    private static string ConfigDir() => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".alrolio");
-
-    private static string ConfigPath() => Path.Combine(ConfigDir(), "config");
+    private static string ConfigPath() => AlrolioConfig.UserConfigPath;
 
     /// <summary>
     /// Sets api_key, api_url and agent_slug in <c>[profile]</c>, replacing them where present and
@@ -32,8 +29,8 @@ public static class ConfigWriter
     {
         try
         {
-            Directory.CreateDirectory(ConfigDir());
             var path = ConfigPath();
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var existing = File.Exists(path) ? File.ReadAllText(path) : "";
             var merged = IniMerge.MergeTool(existing, profile, apiKey, apiUrl, agentSlug);
             WriteAtomic(path, merged);

@@ -31,8 +31,9 @@ public static class AlrolioConfig
     /// </summary>
     public static string MachineConfigPath => Path.Combine(PolicyPaths.MachinePolicyDir, "config");
 
-    // The user's own config, the file HealthCheck and InstallStatusReader read.
-    private static string UserConfigPath =>
+    // The user's own config, the file HealthCheck and InstallStatusReader read; DeviceIdentity
+    // and ConfigWriter use this one path too.
+    internal static string UserConfigPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".alrolio", "config");
 
     /// <summary>

@@ -17,9 +17,6 @@ public static class DeviceIdentity
     // The service writes this when it enrolls the machine; the app only reads it.
     private static string EnrollmentPath => Path.Combine(PolicyPaths.MachinePolicyDir, "enrollment.json");
 
-    private static string UserConfigPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".alrolio", "config");
-
     /// <summary>
     /// The machine's enrollment (MachinePolicyDir/enrollment.json, string fields
     /// device_id, api_url and tenant). Null when the file is absent or unparsable, or
@@ -59,7 +56,7 @@ public static class DeviceIdentity
         // table must not hide a user's working one.
         var machine = IniReader.ReadSection(AlrolioConfig.MachineConfigPath, hookProfile);
         if (!string.IsNullOrEmpty(machine.Get("api_key"))) return From(machine!);
-        var user = IniReader.ReadSection(UserConfigPath, hookProfile);
+        var user = IniReader.ReadSection(AlrolioConfig.UserConfigPath, hookProfile);
         if (user != null) return From(user);
         return machine != null ? From(machine) : null;
     }

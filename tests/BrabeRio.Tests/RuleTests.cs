@@ -163,4 +163,33 @@ public class RuleTests
         Assert.Empty(off.Processes);
         Assert.Equal("k", DeviceIdentity.Resolve("claude")!.UploadKey);
     }
+
+    [Fact]
+    public void HookInstaller_ReinstallReplacesItsOwnEntries_AndUninstallTakesOnlyThatProfile()
+    {
+        using var env = new TestEnv();
+        env.PlaceBundledHook();
+        Assert.True(HookInstaller.Install("claude-code"));
+        var once = File.ReadAllText(env.PathIn(".claude", "settings.json"));
+        Assert.True(HookInstaller.Install("claude-cowork"));
+        Assert.True(HookInstaller.Install("claude-code"));
+        Assert.Equal(once.Split("--profile claude-code").Length,
+            File.ReadAllText(env.PathIn(".claude", "settings.json")).Split("--profile claude-code").Length);
+
+        Assert.True(HookInstaller.Uninstall("claude-code"));
+        Assert.Equal(new HashSet<string> { "claude-cowork" },
+            InstallStatusReader.ConfiguredProfilesFromSettings(HookInstaller.BundledHookPath()));
+    }
+
+    [Fact]
+    public void MachineConfigWriter_RefusesAnotherControlplaneOnAnEnrolledMachine()
+    {
+        using var env = new TestEnv();
+        TestEnv.WriteMachine("enrollment.json", """{"device_id":"d1","api_url":"https://t.example","tenant":"acme"}""");
+        Assert.False(MachineConfigWriter.TryMerge("cursor", "wax_pk_x", "https://elsewhere.example", "bot"));
+        Assert.False(File.Exists(AlrolioConfig.MachineConfigPath));
+
+        Assert.True(MachineConfigWriter.TryMerge("cursor", "wax_pk_x", "https://T.example/api", "bot"));
+        Assert.Equal(("wax_pk_x", "bot"), (DeviceIdentity.Resolve("cursor")!.UploadKey, DeviceIdentity.Resolve("cursor")!.AgentSlug));
+    }
 }

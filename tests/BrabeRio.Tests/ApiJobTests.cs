@@ -13,13 +13,6 @@ public class ApiJobTests
 {
     const string AgentsJson = """{"agents":[{"slug":"ops-bot","name":"Ops Bot","agent_type":"claude_code"}]}""";
 
-    static Window Host(Control panel)
-    {
-        var window = new Window { Content = panel, Width = 800, Height = 700 };
-        window.Show();
-        return window;
-    }
-
     static void Connect(TestEnv env, string url) =>
         env.Write($"[connect]\napi_key = wax_sk_account\napi_url = {url}\n", ".alrolio", "config");
 
@@ -30,9 +23,6 @@ public class ApiJobTests
         await Ui.Until(() => stack.Children.Count == 5);
         return stack.Children[0];
     }
-
-    static Button ButtonIn(Control root, string content) =>
-        root.GetLogicalDescendants().OfType<Button>().Single(b => (b.Content as string) == content);
 
     static (int, string) Api(HttpListenerRequest r, string mintReply = """{"api_key":"wax_pk_minted"}""")
     {
@@ -53,11 +43,11 @@ public class ApiJobTests
         using var api = new FakeApi(r => Api(r));
         Connect(env, api.Url);
         var panel = new SetupPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
 
         var card = await ClaudeCard(panel);
         Assert.Equal("Ops Bot", ((card.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedItem as ComboBoxItem)!.Content));
-        Ui.Click(ButtonIn(card, "Install"));
+        Ui.Click(Ui.ButtonIn(card, "Install"));
         await Ui.Until(() => Ui.Texts(panel).Any(t => t.StartsWith("✓ Connected.")));
 
         var mint = api.Requests.Single(q => q.Path.EndsWith("/create-hook-key/"));
@@ -69,7 +59,7 @@ public class ApiJobTests
         // The rebuilt card reads Connected and offers Remove.
         card = Ui.Find<StackPanel>(panel, "ToolCardsStack").Children[0];
         Assert.Contains("✓ Connected", Ui.Texts(card));
-        ButtonIn(card, "Remove");
+        Ui.ButtonIn(card, "Remove");
         window.Close();
     }
 
@@ -83,17 +73,17 @@ public class ApiJobTests
         Connect(env, api.Url);
 
         var panel = new SetupPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
         var card = await ClaudeCard(panel);
-        Ui.Click(ButtonIn(card, "Install"));
+        Ui.Click(Ui.ButtonIn(card, "Install"));
         await Ui.Until(() => Ui.Texts(card).Contains("Pick an agent."));
         window.Close();
 
         agents = AgentsJson;
         panel = new SetupPanel();
-        window = Host(panel);
+        window = Ui.Host(panel);
         card = await ClaudeCard(panel);
-        Ui.Click(ButtonIn(card, "Install"));
+        Ui.Click(Ui.ButtonIn(card, "Install"));
         await Ui.Until(() => Ui.Texts(card).Contains("Failed to mint hook key. Check Troubleshoot."));
         Assert.DoesNotContain(ConfigWriter.ReadAll(), p => p.Name == "claude-code");
         Assert.False(File.Exists(env.PathIn(".claude", "settings.json")));
@@ -123,7 +113,7 @@ public class ApiJobTests
               "prompt_tokens":1200,"completion_tokens":350}]}
             """));
         var panel = new CapturesPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
         var status = Ui.Find<TextBlock>(panel, "StatusText");
 
         Ui.Click(Ui.Find<Button>(panel, "RefreshButton"));
@@ -152,9 +142,9 @@ public class ApiJobTests
         using var api = new FakeApi(_ => (200, reply));
         Connect(env, api.Url);
         var panel = new CatalogPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
 
-        Ui.Click(ButtonIn(panel, "Fetch from cloud"));
+        Ui.Click(Ui.ButtonIn(panel, "Fetch from cloud"));
         await Ui.Until(() => Ui.Find<StackPanel>(panel, "EntriesStack").Children.Count == 1);
         Assert.Equal(reply, File.ReadAllText(PolicyPaths.MachineCatalogPath));
         Assert.Equal("wax_sk_account", api.Requests.Single().Key);
@@ -186,7 +176,7 @@ public class ApiJobTests
             """);
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
         var panel = new TroubleshootPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
         var status = Ui.Find<TextBlock>(panel, "ServiceStatusText");
         var install = Ui.Find<Button>(panel, "InstallServiceBtn");
 

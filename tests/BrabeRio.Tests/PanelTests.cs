@@ -12,13 +12,6 @@ namespace BrabeRio.Tests;
 /// <summary>One test for each tab's job and for the auto-install pass, driven through the panels.</summary>
 public class PanelTests
 {
-    static Window Host(Control panel)
-    {
-        var window = new Window { Content = panel, Width = 800, Height = 700 };
-        window.Show();
-        return window;
-    }
-
     static string Settings(TestEnv env) => File.ReadAllText(env.PathIn(".claude", "settings.json"));
 
     [AvaloniaFact]
@@ -54,7 +47,7 @@ public class PanelTests
         env.PlaceBundledHook();
         Assert.True(HookInstaller.Install("claude-code"));
         var panel = new HooksPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
 
         panel.OnVisible();
         var texts = Ui.Texts(panel);
@@ -82,7 +75,7 @@ public class PanelTests
         env.Write("""{"origins":{"a":"default","b":"agent","c":"tenant","d":"agent"}}""",
             ".alrolio", "guard-effective.json");
         var panel = new GuardPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
 
         Assert.Equal("ops-bot", Ui.Find<TextBlock>(panel, "MetaAgentSlug").Text);
         Assert.Equal("7", Ui.Find<TextBlock>(panel, "MetaPolicyVersion").Text);
@@ -108,7 +101,7 @@ public class PanelTests
               {"tag":"code","source":"tenant_override","service_name":"Anthropic","domain":"api.anthropic.com"}]}
             """);
         var panel = new CatalogPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
         var rows = Ui.Find<StackPanel>(panel, "EntriesStack");
         Assert.Equal(3, rows.Children.Count);
         Assert.Equal("3", Ui.Find<TextBlock>(panel, "MetaEntries").Text);
@@ -141,7 +134,7 @@ public class PanelTests
             {"daemon":"hook","ts":"2026-01-01T10:00:05Z","method":"GET","url":"https://x.example/middle","error":"timeout"}
             """, ".local", "share", "Alrolio", "logs", "hook.activity.jsonl");
         var panel = new ActivityPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
 
         panel.OnVisible();
         var list = Ui.Find<ItemsControl>(panel, "EventsList");
@@ -159,7 +152,7 @@ public class PanelTests
         using var env = new TestEnv();
         env.Write("""{"v":1}""", ".alrolio", "policy.json");
         var panel = new NetworkMonitorPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
 
         panel.OnVisible();
         Assert.Equal("""{"v":1}""", File.ReadAllText(PolicyPaths.MachinePolicyPath));
@@ -191,7 +184,7 @@ public class PanelTests
         File.WriteAllText(env.PathIn(".claude", "settings.json"), settings.ToJsonString());
 
         var panel = new TroubleshootPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
         panel.OnVisible();
         var profiles = Ui.Find<StackPanel>(panel, "ProfilesStack");
         await Ui.Until(() => profiles.Children.Count > 0);
@@ -203,13 +196,9 @@ public class PanelTests
         Assert.DoesNotContain("abcdef", profileText);
         Assert.DoesNotContain("abcdef", Ui.Find<TextBlock>(panel, "ConfigPreview").Text);
 
-        var reset = panel.GetLogicalDescendants().OfType<Button>()
-            .Single(b => (b.Content as string) == "Remove all Alrolio integration");
-        Ui.Click(reset);
+        Ui.Click(Ui.ButtonIn(panel, "Remove all Alrolio integration"));
         await Ui.Until(() => window.OwnedWindows.Count == 1);
-        var confirm = window.OwnedWindows[0].GetLogicalDescendants().OfType<Button>()
-            .Single(b => (b.Content as string) == "Remove");
-        Ui.Click(confirm);
+        Ui.Click(Ui.ButtonIn(window.OwnedWindows[0], "Remove"));
         await Ui.Until(() => !Settings(env).Contains("wax-hook"));
         Assert.Contains("/usr/local/bin/my-linter", Settings(env));
         window.Close();
@@ -221,7 +210,7 @@ public class PanelTests
         using var env = new TestEnv();
         env.Write("[connect]\napi_key = wax_sk_connect1\napi_url = http://127.0.0.1:1\n", ".alrolio", "config");
         var panel = new SetupPanel();
-        var window = Host(panel);
+        var window = Ui.Host(panel);
 
         Assert.True(Ui.Find<Control>(panel, "SignedInContent").IsVisible);
         Assert.False(Ui.Find<Control>(panel, "SignInCard").IsVisible);

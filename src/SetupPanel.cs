@@ -602,6 +602,8 @@ public partial class SetupPanel : UserControl
         if (_uninstallButtons.TryGetValue(tool.Profile, out var removeBtn))
             removeBtn.IsEnabled = false;
         SetMsg(tool.Profile, "Removing…", false);
+        // SetMsg posts; let the message land on this card before the rebuild below replaces it.
+        await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
 
         try
         {
@@ -886,7 +888,8 @@ public partial class SetupPanel : UserControl
     private void SetMsg(string profile, string text, bool isError)
     {
         // Posted so it works from any thread. A profile with no message label, such as a managed
-        // card or one that has been rebuilt away, is ignored.
+        // card, is ignored. The label is looked up when the post runs, so a message posted before
+        // BuildToolCards lands on the rebuilt card.
         Dispatcher.UIThread.Post(() =>
         {
             if (_messageLabels.TryGetValue(profile, out var label))

@@ -3,6 +3,7 @@ using Alrolio.NetworkMonitor.Shared;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using BrabeRio.Services;
 
 namespace BrabeRio.Tests;
@@ -60,6 +61,31 @@ public class ApiJobTests
         card = Ui.Find<StackPanel>(panel, "ToolCardsStack").Children[0];
         Assert.Contains("✓ Connected", Ui.Texts(card));
         Ui.ButtonIn(card, "Remove");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SetupRemove_ConfirmedInTheOwnedDialog_TakesHooksAndProfile_AndClearsTheMessage()
+    {
+        using var env = new TestEnv();
+        env.PlaceBundledHook();
+        using var api = new FakeApi(r => Api(r));
+        Connect(env, api.Url);
+        ConfigWriter.Merge("claude-code", "wax_pk_minted", api.Url, "ops-bot");
+        Assert.True(HookInstaller.Install("claude-code"));
+        var panel = new SetupPanel();
+        var window = Ui.Host(panel);
+
+        Ui.Click(Ui.ButtonIn(await ClaudeCard(panel), "Remove"));
+        await Ui.Until(() => window.OwnedWindows.Count == 1);
+        Ui.Click(Ui.ButtonIn(window.OwnedWindows[0], "Remove"));
+        await Ui.Until(() => ConfigWriter.ReadAll().All(p => p.Name != "claude-code"));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Empty(InstallStatusReader.ConfiguredProfilesFromSettings(HookInstaller.BundledHookPath()));
+        var card = Ui.Find<StackPanel>(panel, "ToolCardsStack").Children[0];
+        Assert.Contains("Install", card.GetLogicalDescendants().OfType<Button>().Select(b => b.Content as string));
+        Assert.DoesNotContain("Removing…", Ui.Texts(card));
         window.Close();
     }
 

@@ -50,33 +50,8 @@ public static class ConfigWriter
             var path = ConfigPath();
             if (!File.Exists(path)) return;
             var text = File.ReadAllText(path);
-            // The file's own line ending is kept, so a CRLF file stays CRLF after the rewrite.
-            var newline = text.Contains("\r\n") ? "\r\n" : "\n";
-            // The final line break is set aside, so removing the last section does not take the
-            // end of the previous one's last line with it.
-            bool endsWithNewline = text.EndsWith('\n');
-            if (endsWithNewline) text = text.Substring(0, text.Length - 1).TrimEnd('\r');
-            var lines = text.Split('\n');
-            var kept = new List<string>(lines.Length);
-            bool inTarget = false;
-            bool removed = false;
-            foreach (var rawLine in lines)
-            {
-                var line = rawLine.TrimEnd('\r');
-                var trimmed = line.Trim();
-                if (IniReader.TryHeader(trimmed, out var name))
-                {
-                    // Every header re-decides, so a repeated [profile] further down goes too, the
-                    // same way the readers would merge it into the profile.
-                    inTarget = name == profile;
-                    if (inTarget) removed = true;
-                }
-                if (!inTarget) kept.Add(line);
-            }
-            if (!removed) return;
-            var result = string.Join(newline, kept);
-            if (endsWithNewline && result.Length > 0) result += newline;
-            WriteAtomic(path, result);
+            var result = IniMerge.RemoveTable(text, profile);
+            if (result != text) WriteAtomic(path, result);
         }
         catch { }
     }
@@ -86,49 +61,9 @@ public static class ConfigWriter
     /// folded into the first, and a later duplicate key wins, as in the other readers. A missing
     /// or unreadable file gives an empty list.
     /// </summary>
-    public static List<ProfileInfo> ReadAll()
-    {
-        var order = new List<string>();
-        var sections = new Dictionary<string, Dictionary<string, string>>();
-        try
-        {
-            var path = ConfigPath();
-            if (!File.Exists(path)) return new List<ProfileInfo>();
-
-            // Keys before the first header belong to no profile and are ignored.
-            Dictionary<string, string>? current = null;
-            foreach (var raw in File.ReadAllLines(path))
-            {
-                var line = raw.Trim();
-                if (IniReader.TryHeader(line, out var name))
-                {
-                    if (!sections.TryGetValue(name, out current))
-                    {
-                        current = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                        sections[name] = current;
-                        order.Add(name);
-                    }
-                    continue;
-                }
-                // Same key rules as the other readers (split at the first '=', quotes stripped).
-                if (current != null && IniReader.TryKeyValue(line, out var key, out var value))
-                    current[key] = value;
-            }
-        }
-        catch { }
-
-        var result = new List<ProfileInfo>(order.Count);
-        foreach (var name in order)
-        {
-            var values = sections[name];
-            result.Add(new ProfileInfo(
-                name,
-                values.GetValueOrDefault("api_key", ""),
-                values.GetValueOrDefault("api_url", ""),
-                values.GetValueOrDefault("agent_slug", "")));
-        }
-        return result;
-    }
+    public static List<ProfileInfo> ReadAll() =>
+        (IniReader.ReadTables(ConfigPath()) ?? new()).Select(t => new ProfileInfo(
+            t.Name, t.Keys.Get("api_key"), t.Keys.Get("api_url"), t.Keys.Get("agent_slug"))).ToList();
 
     /// <summary>The file's text as it is on disk, or "" when it is missing or unreadable.</summary>
     public static string ReadRaw()

@@ -33,8 +33,7 @@ public static class AlrolioConfig
 
     // The user's own config, the file HealthCheck and InstallStatusReader read; DeviceIdentity
     // and ConfigWriter use this one path too.
-    internal static string UserConfigPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".alrolio", "config");
+    internal static string UserConfigPath => Path.Combine(PolicyPaths.UserAlrolioDir, "config");
 
     /// <summary>
     /// True when an admin has put a non-empty ApiKey under HKLM\SOFTWARE\Alrolio.

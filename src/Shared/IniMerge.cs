@@ -89,6 +89,20 @@ public static class IniMerge
         return doc.ToString();
     }
 
+    /// <summary>
+    /// Drops every <c>[name]</c> table, each from its header through the line before the
+    /// next header. Without such a table the text comes back unchanged.
+    /// </summary>
+    public static string RemoveTable(string existing, string name)
+    {
+        var doc = new Doc(existing ?? "");
+        var tables = doc.Tables(name);
+        // From the end, so the earlier indices stay valid.
+        for (var n = tables.Count - 1; n >= 0; n--)
+            doc.RemoveRange(tables[n].Header, tables[n].End - 1);
+        return doc.ToString();
+    }
+
     private const string CaptureSection = "capture";
 
     private static string Entry(string key, string value) => key + " = " + value;
@@ -143,7 +157,12 @@ public static class IniMerge
         public void Replace(int index, string content)
             => Lines[index] = content + (Lines[index].EndsWith('\r') ? "\r" : "");
 
-        public void RemoveRange(int first, int last) => Lines.RemoveRange(first, last - first + 1);
+        public void RemoveRange(int first, int last)
+        {
+            Lines.RemoveRange(first, last - first + 1);
+            // The text ended without a line break, so the line that is now last loses its own.
+            if (!_endsWithNewline && first == Lines.Count && Lines.Count > 0) Lines[^1] = Lines[^1].TrimEnd('\r');
+        }
 
         public void InsertAfter(int index, IReadOnlyList<string> contents) => InsertAt(index + 1, contents);
 

@@ -38,33 +38,36 @@ internal static class IniReader
     }
 
     /// <summary>
-    /// The keys of every <c>[section]</c> table in the file (keys case-insensitive, a
-    /// later duplicate wins, as in HealthCheck). Null when the file is missing or
-    /// unreadable, or holds no such table — callers tell "absent" from "present but
-    /// empty".
+    /// Every table in the file in the order it first appears, with its keys (keys
+    /// case-insensitive; a repeated table is folded into the first and a later
+    /// duplicate key wins, as in HealthCheck). Null when the file is missing or
+    /// unreadable.
     /// </summary>
-    internal static Dictionary<string, string>? ReadSection(string path, string section)
+    internal static List<(string Name, Dictionary<string, string> Keys)>? ReadTables(string path)
     {
         try
         {
             if (!File.Exists(path)) return null;
-            Dictionary<string, string>? values = null;
+            var tables = new List<(string Name, Dictionary<string, string> Keys)>();
             // Keys before the first header belong to no table and are never returned.
-            string? current = null;
+            Dictionary<string, string>? current = null;
             foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();
                 if (TryHeader(line, out var name))
                 {
-                    current = name;
-                    if (current == section)
-                        values ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    current = tables.Find(t => t.Name == name).Keys;
+                    if (current == null)
+                    {
+                        current = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        tables.Add((name, current));
+                    }
                     continue;
                 }
-                if (current == section && TryKeyValue(line, out var key, out var value))
-                    values![key] = value;
+                if (current != null && TryKeyValue(line, out var key, out var value))
+                    current[key] = value;
             }
-            return values;
+            return tables;
         }
         catch
         {
@@ -72,6 +75,14 @@ internal static class IniReader
             return null;
         }
     }
+
+    /// <summary>
+    /// The keys of the <c>[section]</c> table. Null when the file is missing or
+    /// unreadable, or holds no such table — callers tell "absent" from "present but
+    /// empty".
+    /// </summary>
+    internal static Dictionary<string, string>? ReadSection(string path, string section)
+        => ReadTables(path)?.Find(t => t.Name == section).Keys;
 
     /// <summary>The value of <paramref name="key"/>, or "" when missing.</summary>
     internal static string Get(this Dictionary<string, string>? table, string key)

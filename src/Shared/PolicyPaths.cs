@@ -41,6 +41,6 @@ public static class PolicyPaths
     /// </summary>
     public static string UserHomeEffectiveGuardPath => Path.Combine(UserAlrolioDir, "guard-effective.json");
 
-    private static string UserAlrolioDir =>
+    internal static string UserAlrolioDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".alrolio");
 }

@@ -33,6 +33,12 @@ public partial class HooksPanel : UserControl
         "PreToolUse", "PostToolUse",
         "Notification", "Stop","SubagentStop", "SessionEnd",
         "PreCompact",
+        "PostToolUseFailure", "PermissionRequest", "PermissionDenied",
+        "SubagentStart", "StopFailure", "TeammateIdle",
+        "TaskCreated", "TaskCompleted",
+        "InstructionsLoaded", "CwdChanged", "ConfigChange", "FileChanged",
+        "PostCompact", "WorktreeCreate", "WorktreeRemove",
+        "Elicitation", "ElicitationResult",
     };
 
     private DispatcherTimer? _timer;

@@ -224,6 +224,8 @@ public partial class SetupPanel : UserControl
     {
         SignInCard.IsVisible = false;
         SignedInContent.IsVisible = true;
+        if (_cachedAgents.Count == 0)
+            _cachedAgents = await WaxCli.ListAgents(_connectApiUrl, _connectApiKey);
 
         // Managed machines have no interactive identity to show at all:
         // the credential is machine-wide and there's nothing to sign out of.
@@ -240,11 +242,6 @@ public partial class SetupPanel : UserControl
             SignedInLabel.Text = $"Signed in to {_connectTenantSlug}.platform.example";
         else
             SignedInLabel.Text = $"Signed in — {_cachedAgents.Count} agent(s) available";
-
-        // The fallback label above may read "0 agent(s)" on a cold start, because the list is
-        // fetched only after the label is set.
-        if (_cachedAgents.Count == 0)
-            _cachedAgents = await WaxCli.ListAgents(_connectApiUrl, _connectApiKey);
 
         BuildToolCards();
     }

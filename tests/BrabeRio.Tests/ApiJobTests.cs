@@ -47,6 +47,7 @@ public class ApiJobTests
         var window = Ui.Host(panel);
 
         var card = await ClaudeCard(panel);
+        Assert.Equal("Signed in — 1 agent(s) available", Ui.Find<TextBlock>(panel, "SignedInLabel").Text);
         Assert.Equal("Ops Bot", ((card.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedItem as ComboBoxItem)!.Content));
         Ui.Click(Ui.ButtonIn(card, "Install"));
         await Ui.Until(() => Ui.Texts(panel).Any(t => t.StartsWith("✓ Connected.")));

@@ -55,6 +55,7 @@ public class PanelTests
         Assert.Contains("SessionEnd", texts);
         Assert.Contains("TeammateIdle", texts);
         Assert.Contains(texts, t => t.Contains("wax-hook.exe\" --profile claude-code"));
+        Assert.DoesNotContain(texts, t => t.Contains("invalid"));
 
         env.Write("{ \"hooks\": ", ".claude", "settings.json");
         panel.OnVisible();

@@ -26,6 +26,8 @@ public partial class ActivityPanel : UserControl
 
     private readonly ObservableCollection<EventRow> _rows = new();
     private readonly Dictionary<string, long> _offsets = new();
+    // Bumped by OnVisible under the _offsets lock; a scan started before the bump drops its rows.
+    private int _generation;
     private DispatcherTimer? _timer;
 
     public ActivityPanel()
@@ -41,8 +43,12 @@ public partial class ActivityPanel : UserControl
         // refresh.
         _timer?.Stop();
         // Clearing the offsets makes the next read rebuild the feed from each file's tail and not
-        // just from new lines.
-        _offsets.Clear();
+        // just from new lines. A scan still running reads and writes the offsets under the same lock.
+        lock (_offsets)
+        {
+            _offsets.Clear();
+            _generation++;
+        }
         _rows.Clear();
         // The first refresh starts right away, so the panel does not stay empty for the first
         // two-second interval.
@@ -87,14 +93,21 @@ public partial class ActivityPanel : UserControl
     {
         // The directory list is built on the calling thread and passed into the background task.
         var dirs = LogDirs().ToList();
+        var generation = _generation;
         var (incoming, liveness) = await System.Threading.Tasks.Task.Run(() =>
         {
             var rows = new List<EventRow>();
             foreach (var dir in dirs)
             {
                 // Directories that do not exist are skipped, so a missing system directory does
-                // not stop the scan.
-                if (Directory.Exists(dir)) rows.AddRange(CollectNewLines(dir));
+                // not stop the scan. Scans that overlap take turns, so no line is read twice.
+                if (Directory.Exists(dir))
+                {
+                    lock (_offsets)
+                    {
+                        if (generation == _generation) rows.AddRange(CollectNewLines(dir));
+                    }
+                }
             }
             return (rows, ComputeLiveness(dirs));
         });
@@ -102,7 +115,7 @@ public partial class ActivityPanel : UserControl
         // new rows arrived.
         ApplyLiveness(liveness);
 
-        if (incoming.Count == 0) return;
+        if (incoming.Count == 0 || generation != _generation) return;
 
         // Sort incoming by sort key (ts) ascending: each row is inserted at the top, so the
         // newest one ends up first when many arrive inside one 2s window.
@@ -163,15 +176,18 @@ public partial class ActivityPanel : UserControl
                 // fragment would not parse as JSON.
                 if (startedMidLine) reader.ReadLine(); // discard partial first line
 
-                string? line;
+                string? line, unparsed = null;
                 while ((line = reader.ReadLine()) != null)
                 {
+                    unparsed = null;
                     if (string.IsNullOrWhiteSpace(line)) continue;
                     if (TryParse(line, out var row) && row is not null) result.Add(row);
+                    else unparsed = line;
                 }
                 // The next tick resumes from where this read stopped, so each line is parsed only
-                // once per file path.
-                _offsets[file] = fs.Position;
+                // once per file path; a last line that did not parse may be mid-write, so it is
+                // read again.
+                _offsets[file] = fs.Position - (unparsed is null ? 0 : Encoding.UTF8.GetByteCount(unparsed));
             }
             catch
             {

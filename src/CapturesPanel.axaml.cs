@@ -172,7 +172,7 @@ public partial class CapturesPanel : UserControl
                 Method = string.IsNullOrEmpty(c.Method) ? "POST" : c.Method!,
                 ProviderUpper = string.IsNullOrEmpty(c.Provider) ? "—" : c.Provider!.ToUpperInvariant(),
                 HostPath = (c.Host ?? "") + (c.Path ?? ""),
-                CaptureTier = c.CaptureTier.ToUpperInvariant(),
+                CaptureTier = (c.CaptureTier ?? "").ToUpperInvariant(),
                 TierBackground = tier.Bg,
                 TierForeground = tier.Fg,
                 FindingsSummary = findingCount > 0 ? $"{findingCount} hit{(findingCount == 1 ? "" : "s")}" : "",

@@ -43,6 +43,16 @@ public partial class CatalogPanel : UserControl
             if (OperatingSystem.IsWindows())
                 App.CatalogSyncer.SyncCompleted -= OnSyncCompleted;
         };
+        // Coming back into the tree restarts what leaving it stopped; the first attach changes nothing.
+        AttachedToVisualTree += (_, _) =>
+        {
+            _watcher.Start();
+            if (OperatingSystem.IsWindows())
+            {
+                App.CatalogSyncer.SyncCompleted -= OnSyncCompleted;
+                App.CatalogSyncer.SyncCompleted += OnSyncCompleted;
+            }
+        };
     }
 
     private void OnSyncCompleted(bool ok, int entries, string? reason)

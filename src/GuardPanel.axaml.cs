@@ -83,11 +83,16 @@ public partial class GuardPanel : UserControl
         Render();
 
         // Watchers run until the control leaves the visual tree; without this their polling would
-        // outlive the panel and keep posting Render to a dead view.
+        // outlive the panel and keep posting Render to a dead view. Coming back starts them again.
         DetachedFromVisualTree += (_, _) =>
         {
             _policyWatcher.Dispose();
             _effectiveWatcher.Dispose();
+        };
+        AttachedToVisualTree += (_, _) =>
+        {
+            _policyWatcher.Start();
+            _effectiveWatcher.Start();
         };
     }
 

@@ -130,6 +130,8 @@ public partial class NetworkMonitorPanel : UserControl
         // Toggle button gating: only when the monitor service is running.
         InterceptionButton.IsEnabled = !_busy && _service?.Current == ServiceManager.State.Active;
 
+        // The hint goes back to the markup's muted colour after a failure message.
+        InterceptionHintText.Foreground = Muted;
         InterceptionHintText.Text = enabled
             ? "Capturing AI traffic. Bodies are DLP'd on-device before upload — credentials, emails, and high-entropy tokens are redacted."
             : "Layer-0 capture is off. Enabling will terminate TLS for AI hosts only and DLP request/response bodies on-device before upload.";
@@ -178,6 +180,8 @@ public partial class NetworkMonitorPanel : UserControl
             {
                 InterceptionHintText.Text = "Failed to write %PROGRAMDATA%\\Alrolio\\config — check ACLs.";
                 InterceptionHintText.Foreground = Danger;
+                // The same brief delay as on success, so the failure is readable before the re-render.
+                await System.Threading.Tasks.Task.Delay(800);
                 return;
             }
 

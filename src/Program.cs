@@ -35,9 +35,6 @@ class Program
             // one agent runs per signed-in session.
             var mutex = new System.Threading.Mutex(true, "Local\\dev.alrolio.autoinstall.singleton", out acquired);
             if (!acquired) return 0; // another auto-install agent already running
-            // Keeps the mutex reachable for the life of the process so the ownership is not lost
-            // to collection while the thread sleeps.
-            GC.KeepAlive(mutex);
 
             try { Services.AutoInstaller.Start(); }
             catch (Exception ex) { try { Console.Error.WriteLine("--auto-install: " + ex.GetType().Name + ": " + ex.Message); } catch { } }
@@ -45,6 +42,9 @@ class Program
             // Parks the main thread forever so the process stays alive for the agent; a failed
             // Start still leaves the holder parked, which blocks a second agent.
             try { System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite); } catch { }
+            // Keeps the mutex reachable for the life of the process so the ownership is not lost
+            // to collection while the thread sleeps.
+            GC.KeepAlive(mutex);
             return 0;
         }
 

@@ -594,8 +594,8 @@ public partial class SetupPanel : UserControl
             "This removes Alrolio's " + tool.Name + " hooks and its agent link on this machine. Captures already sent are unaffected, and you can re-add it anytime."))
             return;
 
-        // The Remove button is disabled until the cards are rebuilt. It is not re-enabled on
-        // error, so after an exception it stays disabled until the next rebuild.
+        // The Remove button is disabled until the cards are rebuilt, or until a failure lets the
+        // user try again.
         if (_uninstallButtons.TryGetValue(tool.Profile, out var removeBtn))
             removeBtn.IsEnabled = false;
         SetMsg(tool.Profile, "Removing…", false);
@@ -605,15 +605,21 @@ public partial class SetupPanel : UserControl
         try
         {
             // Cursor and Copilot are removed through the bundled hook executable; other tools go
-            // through HookInstaller. The result is not checked.
-            var ok = tool.Profile switch
+            // through HookInstaller. Both run off the UI thread.
+            var ok = await Task.Run(() => tool.Profile switch
             {
                 "cursor" => InvokeBundledHook("--uninstall-cursor"),
                 "copilot" => InvokeBundledHook("--uninstall-copilot"),
                 _ => HookInstaller.Uninstall(tool.Profile),
-            };
-            // The profile is removed even if hook removal reported failure, so the card then shows
-            // "Not set up".
+            });
+            // A failed hook removal keeps the profile, so the card does not claim "Not set up"
+            // while hooks remain, and Remove can be tried again.
+            if (!ok)
+            {
+                SetMsg(tool.Profile, "Hook removal failed — see Troubleshoot.", true);
+                if (removeBtn is not null) removeBtn.IsEnabled = true;
+                return;
+            }
             ConfigWriter.Remove(tool.Profile);
             BuildToolCards();
             UpdateHealthPill();
@@ -621,6 +627,7 @@ public partial class SetupPanel : UserControl
         catch (Exception ex)
         {
             SetMsg(tool.Profile, "Error: " + ex.Message, true);
+            if (removeBtn is not null) removeBtn.IsEnabled = true;
         }
     }
 
@@ -757,22 +764,23 @@ public partial class SetupPanel : UserControl
                 return;
             }
 
-            // The profile is written before the hooks are configured, so a failed hook install
-            // still leaves a profile with a key and the card will read Connected.
+            // The profile is written before the hooks are configured; a failed hook install takes
+            // it out again, so the card does not read Connected.
             ConfigWriter.Merge(tool.Profile, apiKey, _connectApiUrl, agentSlug);
             // The machine-wide copy is best effort; its result is ignored.
             if (OperatingSystem.IsWindows())
                 MachineConfigWriter.TryMerge(tool.Profile, apiKey, _connectApiUrl, agentSlug);
 
             SetMsg(tool.Profile, "Configuring hooks…", false);
-            var ok = tool.Profile switch
+            var ok = await Task.Run(() => tool.Profile switch
             {
                 "cursor" => InvokeBundledHook("--install-cursor"),
                 "copilot" => InvokeBundledHook("--install-copilot"),
                 _ => HookInstaller.Install(tool.Profile, true),
-            };
+            });
             if (!ok)
             {
+                ConfigWriter.Remove(tool.Profile);
                 SetMsg(tool.Profile, "Hook install failed — see Troubleshoot.", true);
                 installBtn.IsEnabled = true;
                 return;
@@ -783,8 +791,9 @@ public partial class SetupPanel : UserControl
             var results = await HealthCheck.RunChecks(tool.Profile);
             _cachedDoctor = results.Select(r => new DoctorResult(r.Name, r.Ok, r.Detail, r.Hint, r.Fixed)).ToList();
             var issues = results.Count(r => !r.Ok);
-            // The success text names Claude Code CLI whichever tool was installed.
-            SetMsg(tool.Profile, issues == 0 ? "✓ Connected. Restart Claude Code CLI to ship events." : $"Installed but {issues} issue(s) — see Troubleshoot.", false);
+            // Cursor and Copilot are named; the other tools' hooks live in Claude Code CLI's settings.
+            var restart = tool.Profile is "cursor" or "copilot" ? tool.Name : "Claude Code CLI";
+            SetMsg(tool.Profile, issues == 0 ? $"✓ Connected. Restart {restart} to ship events." : $"Installed but {issues} issue(s) — see Troubleshoot.", false);
 
             // Refresh card to show installed state, switch to Reinstall
             BuildToolCards();
@@ -874,9 +883,14 @@ public partial class SetupPanel : UserControl
             };
             using var p = Process.Start(psi);
             if (p is null) return false;
-            // An 8-second cap. A hook still running after that is treated as a failure, and it is
-            // not killed.
-            p.WaitForExit(8000);
+            // Both pipes are drained, so a chatty hook never blocks on a full pipe.
+            _ = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
+            // An 8-second cap. A hook still running after that is killed and treated as a failure.
+            if (!p.WaitForExit(8000))
+            {
+                try { p.Kill(entireProcessTree: true); } catch { }
+            }
             return p.HasExited && p.ExitCode == 0;
         }
         catch { return false; }

@@ -102,9 +102,9 @@ public partial class TroubleshootPanel : UserControl
         var lower  = text.ToLowerInvariant();
 
         // Status is read from free text: any output lacking "not installed" counts as installed,
-        // and any mention of "running" (including "not running") turns the text accent-coloured.
+        // and a mention of "running", but not "not running", turns the text accent-coloured.
         var isInstalled = !lower.Contains("not installed");
-        var isRunning   = lower.Contains("running");
+        var isRunning   = lower.Contains("running") && !lower.Contains("not running");
 
         ServiceStatusText.Text = string.IsNullOrEmpty(text) ? "(no output)" : text;
         ServiceStatusText.Foreground = new SolidColorBrush(isRunning ? Accent : isInstalled ? Warning : Muted);
@@ -275,10 +275,12 @@ public partial class TroubleshootPanel : UserControl
         // untouched, as the confirmation text promises.
         HookInstaller.Uninstall("claude-code");
         HookInstaller.Uninstall("claude-cowork");
-        // The watcher service is only stopped and deleted on Windows; on other systems it is left
-        // running.
+        // The watcher service is stopped and deleted through the service manager on Windows and
+        // through the wax CLI elsewhere.
         if (OperatingSystem.IsWindows())
             await ServiceManager.StopAndDelete("AlrolioCoworkWatcher");
+        else
+            await WaxCli.UninstallService();
 
         await RefreshAll();
     }

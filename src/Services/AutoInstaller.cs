@@ -362,9 +362,15 @@ public static class AutoInstaller
             };
             using var proc = Process.Start(startInfo);
             if (proc is null) return false;
+            // Both pipes are drained, so a chatty hook never blocks on a full pipe.
+            _ = proc.StandardOutput.ReadToEndAsync();
+            _ = proc.StandardError.ReadToEndAsync();
             // The 8000 ms bound keeps a hung install from stalling the whole pass; a process still
-            // running then counts as failure.
-            proc.WaitForExit(8000);
+            // running then is killed and counts as failure.
+            if (!proc.WaitForExit(8000))
+            {
+                try { proc.Kill(entireProcessTree: true); } catch { }
+            }
             return proc.HasExited && proc.ExitCode == 0;
         }
         catch { return false; }

@@ -155,6 +155,10 @@ public static class HealthCheck
         try
         {
             Directory.CreateDirectory(dir);
+            // Creating a folder that already exists writes nothing, so a probe file is written too.
+            var probe = Path.Combine(dir, ".write-probe");
+            File.WriteAllText(probe, "");
+            File.Delete(probe);
         }
         catch
         {

@@ -118,7 +118,10 @@ public static class HookInstaller
         if (hook is null) return false;
         var hookCmd = $"\"{hook}\" --profile {profile}";
 
-        var root = ReadSettings() ?? new JsonObject();
+        var root = ReadSettings();
+        // A settings file that exists but is not a JSON object is left as it is, not replaced.
+        if (root is null && File.Exists(SettingsPath)) return false;
+        root ??= new JsonObject();
         var hooks = root["hooks"] as JsonObject ?? new JsonObject();
 
         // When a readable profile for "claude_code" exists, it fully decides which events are
@@ -552,7 +555,7 @@ public static class HookInstaller
     /// legacy "claude-code hook" command, or the unified wax-hook.exe.
     public static bool IsAlrolioHookEntry(JsonObject entry, string target)
     {
-        var cmd = entry["command"]?.GetValue<string>() ?? "";
+        var cmd = CommandOf(entry);
         // Matches on any of three markers. An entry counts as Alrolio-owned if it names the
         // target path, contains "claude-code hook" (case-sensitive), or contains "wax-hook" in any
         // case.
@@ -571,9 +574,13 @@ public static class HookInstaller
         // An entry whose command has no --profile argument is treated as belonging to the
         // "claude-code" profile, so entries without the argument are still matched and removed
         // when that profile is reinstalled or uninstalled.
-        return (ProfileFromCommand(entry["command"]?.GetValue<string>() ?? "") ?? "claude-code")
+        return (ProfileFromCommand(CommandOf(entry)) ?? "claude-code")
             == profile;
     }
+
+    /// The entry's command string; a missing or non-string command reads as "".
+    public static string CommandOf(JsonObject entry) =>
+        entry["command"] is JsonValue v && v.TryGetValue<string>(out var cmd) ? cmd : "";
 
     /// Extract the --profile value from a hook command string.
     public static string? ProfileFromCommand(string cmd)

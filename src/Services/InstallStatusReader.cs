@@ -94,7 +94,7 @@ public static class InstallStatusReader
                 foreach (var h in hooksList)
                 {
                     if (h is not JsonObject hook) continue;
-                    var cmd = hook["command"]?.GetValue<string>() ?? "";
+                    var cmd = HookInstaller.CommandOf(hook);
                     // Ours: the bundled script path, a ''claude-code hook'' route, or
                     // the older ''wax-hook'' router wiring.
                     if ((bundledPath != null && cmd.Contains(bundledPath, StringComparison.OrdinalIgnoreCase))
@@ -161,7 +161,7 @@ public static class InstallStatusReader
                     foreach (var h in hooksList)
                     {
                         if (h is not JsonObject hook) continue;
-                        var cmd = hook["command"]?.GetValue<string>() ?? "";
+                        var cmd = HookInstaller.CommandOf(hook);
                         // When no bundled script exists, every claude-code hook command counts as
                         // legacy.
                         if (cmd.Contains("claude-code hook", StringComparison.Ordinal)

@@ -59,6 +59,9 @@ public sealed class JsonFileWatcher<T> : IDisposable where T : class
 
     public void Start()
     {
+        // A running watcher is left as it is; one stopped by Dispose starts again.
+        if (_pollTimer is not null && !_disposed) return;
+        _disposed = false;
         // The forced load runs before the watcher exists, so Value is populated even when FSW
         // setup fails. Force bypasses the mtime check.
         Tick(force: true);  // initial load

@@ -219,13 +219,14 @@ public sealed class ServiceManager
                 return tcs.Task;
             }
             // Exited is raised only when EnableRaisingEvents is set; without it the task would
-            // never complete.
-            proc.EnableRaisingEvents = true;
+            // never complete. The handler is attached first, so an exit that is already over still
+            // reaches it.
             proc.Exited += (_, _) =>
             {
                 tcs.TrySetResult(proc.ExitCode == 0);
                 proc.Dispose();
             };
+            proc.EnableRaisingEvents = true;
         }
         catch
         {

@@ -137,12 +137,13 @@ public static class WaxCli
 
         var stdoutTask = proc.StandardOutput.ReadToEndAsync();
         var stderrTask = proc.StandardError.ReadToEndAsync();
-        if (!proc.WaitForExit(timeoutMs))
+        using var timeout = new CancellationTokenSource(timeoutMs);
+        try { await proc.WaitForExitAsync(timeout.Token); }
+        catch (OperationCanceledException)
         {
             try { proc.Kill(entireProcessTree: true); } catch { }
             return (-1, "", $"timeout after {timeoutMs}ms");
         }
-        await proc.WaitForExitAsync();
         var stdout = await stdoutTask;
         var stderr = await stderrTask;
         return (proc.ExitCode, stdout, stderr);

@@ -137,7 +137,8 @@ public class ApiJobTests
             {"count":1,"captures":[{"id":7,"occurred_at":"2026-03-01T12:00:00Z","device_id":"d","hostname":"box",
               "process_name":"code","provider":"openai","host":"api.openai.com","path":"/v1/chat","method":"POST",
               "model":"gpt-x","capture_tier":"redacted","dlp_findings":[{"type":"email","count":2},{"type":"key","count":1}],
-              "prompt_tokens":1200,"completion_tokens":350}]}
+              "prompt_tokens":1200,"completion_tokens":350},
+              {"id":8,"occurred_at":"2026-03-01T11:00:00Z","device_id":"d","capture_tier":null}]}
             """));
         var panel = new CapturesPanel();
         var window = Ui.Host(panel);
@@ -150,11 +151,13 @@ public class ApiJobTests
         Connect(env, api.Url);
         Ui.Click(Ui.Find<Button>(panel, "RefreshButton"));
         var list = Ui.Find<ItemsControl>(panel, "CapturesList");
-        await Ui.Until(() => list.ItemCount == 1);
+        await Ui.Until(() => list.ItemCount == 2);
         var row = (CapturesPanel.CaptureRow)list.Items[0]!;
         Assert.Equal(("OPENAI", "api.openai.com/v1/chat", "REDACTED", "3 hits", "1200→350 tok", "gpt-x  ·  box  ·  code"),
             (row.ProviderUpper, row.HostPath, row.CaptureTier, row.FindingsSummary, row.TokensSummary, row.SubtitleLine));
-        Assert.StartsWith("Showing the latest 1 captures", status.Text);
+        // A capture with no tier is listed with an empty tier.
+        Assert.Equal("", ((CapturesPanel.CaptureRow)list.Items[1]!).CaptureTier);
+        Assert.StartsWith("Showing the latest 2 captures", status.Text);
         var request = api.Requests.Single();
         Assert.Equal($"/api/alrolio/v1/endpoint/captures/?hardware_uuid={Uri.EscapeDataString(HardwareIdentity.ReadOrUnknown())}&limit=50", request.Path);
         Assert.Equal("wax_sk_account", request.Key);
@@ -198,6 +201,7 @@ public class ApiJobTests
               "cowork service install") touch "{{state}}" ;;
               "cowork service uninstall") rm -f "{{state}}" ;;
               "cowork service status") if [ -e "{{state}}" ]; then echo "watcher: running"; else echo "watcher: not installed"; fi ;;
+              "--version") sleep 1; echo "wax 9.1" ;;
               *) exit 2 ;;
             esac
             """);
@@ -216,6 +220,12 @@ public class ApiJobTests
         Assert.False(install.IsVisible);
         Ui.Click(Ui.Find<Button>(panel, "UninstallServiceBtn"));
         await Ui.Until(() => status.Text == "watcher: not installed");
+
+        // A slow wax run does not hold the calling thread.
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var version = WaxCli.GetVersion();
+        Assert.True(clock.ElapsedMilliseconds < 500);
+        Assert.Equal("9.1", (await version)!.Installed);
         window.Close();
     }
 }

@@ -65,7 +65,7 @@ public class PanelTests
     }
 
     [AvaloniaFact]
-    public void GuardTab_ShowsPolicyAndEffectiveOrigins()
+    public async Task GuardTab_ShowsPolicyAndEffectiveOrigins()
     {
         using var env = new TestEnv();
         TestEnv.WriteMachine("policy.json", """
@@ -88,11 +88,17 @@ public class PanelTests
         var domains = Ui.Texts(Ui.Find<StackPanel>(panel, "BlockDomainsRow"));
         Assert.Equal(new[] { "Blocked domains", "2", "evil.example", "worse.example" }, domains);
         Assert.Contains("max_turns", Ui.Texts(Ui.Find<StackPanel>(panel, "HooksConfigList")));
+
+        // Taken out of the window and put back, the panel still follows the file.
+        window.Content = null;
+        window.Content = panel;
+        TestEnv.WriteMachine("policy.json", """{"agent_slug":"new-bot"}""");
+        await Ui.Until(() => Ui.Find<TextBlock>(panel, "MetaAgentSlug").Text == "new-bot");
         window.Close();
     }
 
     [AvaloniaFact]
-    public void CatalogTab_ListsEntries_FiltersBySource_AndSearches()
+    public async Task CatalogTab_ListsEntries_FiltersBySource_AndSearches()
     {
         using var env = new TestEnv();
         TestEnv.WriteMachine("catalog.json", """
@@ -122,6 +128,12 @@ public class PanelTests
         search.Text = "ACME";
         search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.E });
         Assert.Equal(new[] { "Acme GPT" }, Ui.Texts(rows).Where(t => t is "OpenAI" or "Acme GPT" or "Anthropic"));
+
+        // Taken out of the window and put back, the panel still follows the file.
+        window.Content = null;
+        window.Content = panel;
+        TestEnv.WriteMachine("catalog.json", """{"entries":[]}""");
+        await Ui.Until(() => Ui.Find<TextBlock>(panel, "MetaEntries").Text == "0");
         window.Close();
     }
 
@@ -137,9 +149,15 @@ public class PanelTests
         var panel = new ActivityPanel();
         var window = Ui.Host(panel);
 
+        // Shown again before the first scan's rows reach the list: the lines are listed once.
+        panel.OnVisible();
+        Thread.Sleep(300);
         panel.OnVisible();
         var list = Ui.Find<ItemsControl>(panel, "EventsList");
         await Ui.Until(() => list.ItemCount == 3);
+        await Task.Delay(500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(3, list.ItemCount);
         var rows = list.Items.Cast<ActivityPanel.EventRow>().ToList();
         Assert.Equal(new[] { "GET  /last", "GET  /middle — timeout", "POST /first" }, rows.Select(r => r.LineText));
         Assert.Equal(new[] { "503", "ERR", "200 12ms" }, rows.Select(r => r.StatusText));
@@ -226,7 +244,7 @@ public class PanelTests
     }
 
     [AvaloniaFact]
-    public void AutoInstall_WiresClaudeCodeOnlyWhenTheClaudeTableHasAnUploadKey()
+    public async Task AutoInstall_WiresClaudeCodeOnlyWhenTheClaudeTableHasAnUploadKey()
     {
         using var env = new TestEnv();
         env.PlaceBundledHook();
@@ -239,5 +257,25 @@ public class PanelTests
         Assert.Equal(new HashSet<string> { "claude-code" },
             InstallStatusReader.ConfiguredProfilesFromSettings(HookInstaller.BundledHookPath()));
         Assert.Contains("PreToolUse", Settings(env));
+
+        // Cursor's install writes more than a pipe holds; Copilot's hangs and is killed at 8 s.
+        var pidFile = env.PathIn("copilot.pid");
+        TestEnv.WriteScript(TestEnv.BundledHook, $$"""
+            case "$1" in
+              --install-cursor) head -c 300000 /dev/zero; exit 0 ;;
+              --install-copilot) echo $$ > "{{pidFile}}"; exec sleep 60 ;;
+            esac
+            """);
+        env.Write("[cursor]\napi_key = wax_pk_c\nagent_slug = bot\n[copilot]\napi_key = wax_pk_p\nagent_slug = bot\n",
+            ".alrolio", "config");
+        var log = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(log);
+        try { AutoInstaller.RunOnce(); }
+        finally { Console.SetError(stderr); }
+        Assert.Contains("wired cursor → agent bot ok=True", log.ToString());
+        Assert.Contains("wired copilot → agent bot ok=False", log.ToString());
+        var pid = File.ReadAllText(pidFile).Trim();
+        await Ui.Until(() => !Directory.Exists("/proc/" + pid));
     }
 }

@@ -179,6 +179,19 @@ public class RuleTests
         Assert.True(HookInstaller.Uninstall("claude-code"));
         Assert.Equal(new HashSet<string> { "claude-cowork" },
             InstallStatusReader.ConfiguredProfilesFromSettings(HookInstaller.BundledHookPath()));
+
+        // A user hook whose command is not a string is kept and read past.
+        var settings = JsonNode.Parse(File.ReadAllText(env.PathIn(".claude", "settings.json")))!.AsObject();
+        settings["hooks"]!["Stop"] = JsonNode.Parse("""[{"hooks":[{"type":"command","command":7}]}]""");
+        File.WriteAllText(env.PathIn(".claude", "settings.json"), settings.ToJsonString());
+        Assert.True(HookInstaller.Install("claude-code"));
+        Assert.Equal(new HashSet<string> { "claude-code", "claude-cowork" }, InstallStatusReader.Detect().ConfiguredProfiles);
+        Assert.Contains("\"command\": 7", File.ReadAllText(env.PathIn(".claude", "settings.json")));
+
+        // A settings file that does not parse is left alone.
+        var broken = env.Write("{ \"model\": \"x\", ", ".claude", "settings.json");
+        Assert.False(HookInstaller.Install("claude-code"));
+        Assert.Equal("{ \"model\": \"x\", ", File.ReadAllText(broken));
     }
 
     [Fact]

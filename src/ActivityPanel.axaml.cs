@@ -394,17 +394,17 @@ public partial class ActivityPanel : UserControl
         return new DaemonStat { Text = "idle (per-call)", Dot = DotOther };
     }
 
-    private void ApplyLiveness((DaemonStat hook, DaemonStat cowork, DaemonStat netmon, DaemonStat policy) l)
+    private void ApplyLiveness((DaemonStat hook, DaemonStat cowork, DaemonStat netmon, DaemonStat policy) liveness)
     {
-        HookCount.Text   = l.hook.Text;
-        HookDot.Fill     = new SolidColorBrush(l.hook.Dot);
-        CoworkCount.Text = l.cowork.Text;
-        CoworkDot.Fill   = new SolidColorBrush(l.cowork.Dot);
-        NetMonCount.Text = l.netmon.Text;
-        NetMonDot.Fill   = new SolidColorBrush(l.netmon.Dot);
+        HookCount.Text   = liveness.hook.Text;
+        HookDot.Fill     = new SolidColorBrush(liveness.hook.Dot);
+        CoworkCount.Text = liveness.cowork.Text;
+        CoworkDot.Fill   = new SolidColorBrush(liveness.cowork.Dot);
+        NetMonCount.Text = liveness.netmon.Text;
+        NetMonDot.Fill   = new SolidColorBrush(liveness.netmon.Dot);
         // The policy-daemon status goes into the fourth card, whose controls are named Other.
-        OtherCount.Text  = l.policy.Text;
-        OtherDot.Fill    = new SolidColorBrush(l.policy.Dot);
+        OtherCount.Text  = liveness.policy.Text;
+        OtherDot.Fill    = new SolidColorBrush(liveness.policy.Dot);
     }
 
     private void OnOpenLogFolder(object? sender, RoutedEventArgs e)

@@ -338,8 +338,8 @@ public partial class NetworkMonitorPanel : UserControl
     {
         // Lookup order: the service's default path, then next to this app, then the repo build
         // output. The first existing file wins. Null means none was found.
-        string sidecar = ServiceManager.DefaultBinaryPath;
-        if (System.IO.File.Exists(sidecar)) return sidecar;
+        string installed = ServiceManager.DefaultBinaryPath;
+        if (System.IO.File.Exists(installed)) return installed;
 
         // Side-by-side fallback.
         string sibling = System.IO.Path.Combine(AppContext.BaseDirectory, "AlrolioNetworkMonitor.exe");

@@ -35,15 +35,15 @@ public partial class TroubleshootPanel : UserControl
     private async Task RefreshAll()
     {
         // Run HealthCheck on first profile
-        var readMe   = InstallStatusReader.Detect();
+        var status = InstallStatusReader.Detect();
         // With no configured profile the checks still run against "claude-code", so a fresh
         // install gets results instead of an empty list.
-        var firstProfile = readMe.ConfiguredProfiles.FirstOrDefault() ?? "claude-code";
-        var extended = await HealthCheck.RunChecks(firstProfile);
+        var firstProfile = status.ConfiguredProfiles.FirstOrDefault() ?? "claude-code";
+        var checks = await HealthCheck.RunChecks(firstProfile);
 
         // The results are cached so Copy diagnostics can report the last run without repeating the
         // checks; until the first run finishes it stays null.
-        _cachedDoctor = extended.Select(c => new DoctorResult(
+        _cachedDoctor = checks.Select(c => new DoctorResult(
             Name: c.Name,
             Ok: c.Ok,
             Detail: c.Detail,

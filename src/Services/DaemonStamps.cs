@@ -26,16 +26,16 @@ public static class DaemonStamps
 
     public static DaemonInfo[] Daemons()
     {
-        string ss = Path.Combine(
+        string networkMonitorExe = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Alrolio", "Service", "AlrolioNetworkMonitor.exe");
-        string os = Path.Combine(
+        string coworkWatcherExe = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Alrolio", "Cowork", "AlrolioCoworkWatcher.exe");
         return new[]
         {
-            new DaemonInfo("AlrolioNetworkMonitor", ss),
-            new DaemonInfo("AlrolioCoworkWatcher", os),
+            new DaemonInfo("AlrolioNetworkMonitor", networkMonitorExe),
+            new DaemonInfo("AlrolioCoworkWatcher", coworkWatcherExe),
         };
     }
 

@@ -222,23 +222,23 @@ public static class HookInstaller
                 {
                     kept.Add(g.DeepClone()); continue;
                 }
-                var kept_inner = new JsonArray();
+                var keptInner = new JsonArray();
                 foreach (var h in innerHooks)
                 {
                     if (h is not JsonObject entry)
                     {
-                        kept_inner.Add(h?.DeepClone()); continue;
+                        keptInner.Add(h?.DeepClone()); continue;
                     }
                     // With no profile, every Alrolio entry is removed. With a profile, only
                     // entries for that profile are removed, and other tools' hooks stay.
                     bool shouldRemove = profile is null
                         ? IsAlrolioHookEntry(entry, hook)
                         : IsAlrolioHookEntryForProfile(entry, profile, hook);
-                    if (!shouldRemove) kept_inner.Add(entry.DeepClone());
+                    if (!shouldRemove) keptInner.Add(entry.DeepClone());
                 }
-                if (kept_inner.Count == 0) continue;
+                if (keptInner.Count == 0) continue;
                 var copy = (JsonObject)g.DeepClone()!;
-                copy["hooks"] = kept_inner;
+                copy["hooks"] = keptInner;
                 kept.Add(copy);
             }
             if (kept.Count == 0) hooks.Remove(eventName);

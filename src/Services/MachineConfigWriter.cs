@@ -24,8 +24,8 @@ public static class MachineConfigWriter
             var enrolled = Alrolio.NetworkMonitor.Shared.DeviceIdentity.ReadEnrolled();
             // A managed credential's URL takes precedence over the enrolled one.
             string? pinnedUrl = Alrolio.NetworkMonitor.Shared.AlrolioConfig.IsManagedCredential
-                ? Alrolio.NetworkMonitor.Shared.AlrolioConfig.ResolveConnectCredentials().Item2
-                : enrolled.HasValue ? enrolled.Value.Item2 : null;
+                ? Alrolio.NetworkMonitor.Shared.AlrolioConfig.ResolveConnectCredentials().ApiUrl
+                : enrolled.HasValue ? enrolled.Value.ApiUrl : null;
             // The write is refused only when the machine is pinned to a non-empty URL. An unpinned
             // machine, or an empty pinned URL, accepts any apiUrl.
             if ((Alrolio.NetworkMonitor.Shared.AlrolioConfig.IsManagedCredential || enrolled.HasValue)

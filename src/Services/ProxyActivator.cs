@@ -40,13 +40,13 @@ public static class ProxyActivator
             Alrolio.NetworkMonitor.Shared.UserProxy.Deactivate();
             return null;
         }
-        var h = HvciDetector.Detect();
+        var hvci = HvciDetector.Detect();
         var pac = UserProxy.PacUrlIfPresent();
         bool portAlive = UserProxy.IsForwardProxyListening(400);
 
         // The PAC is set only when all three hold: L0 is blocked, a PAC URL exists and the port
         // answers.
-        if (h.L0Blocked && pac != null && portAlive)
+        if (hvci.L0Blocked && pac != null && portAlive)
         {
             // Daemon confirmed serving → heal any stale miss streak now, so the
             // grace window always measures the current outage from its first pass.

@@ -31,9 +31,9 @@ public static class WaxCli
                 ? Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) + sep + Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User)
                 : "",
         };
-        foreach (var paths2 in paths)
+        foreach (var pathVar in paths)
         {
-            foreach (var dir in paths2.Split(sep, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var dir in pathVar.Split(sep, StringSplitOptions.RemoveEmptyEntries))
             {
                 var candidate = Path.Combine(dir,
                     OperatingSystem.IsWindows() ? "wax.exe" : "wax");

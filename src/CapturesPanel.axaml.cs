@@ -139,10 +139,9 @@ public partial class CapturesPanel : UserControl
 
         public static CaptureRow From(CapturesClient.Capture c)
         {
-            DateTime when;
             // If the timestamp cannot be parsed, the row shows the local time of this refresh
             // instead.
-            var local = DateTime.TryParse(c.OccurredAt, out when) ? when.ToLocalTime() : DateTime.Now;
+            var local = DateTime.TryParse(c.OccurredAt, out var when) ? when.ToLocalTime() : DateTime.Now;
             // Null findings count as zero hits. Counts are summed across findings, so a finding
             // with 2 and one with 1 give "3 hits".
             var findingCount = c.DlpFindings?.Sum(f => f.Count) ?? 0;

@@ -459,10 +459,7 @@ public partial class SetupPanel : UserControl
                     Classes = { "pill" },
                     MinWidth = 110,
                 };
-                // The per-card ToolDef is copied into a local, so each click handler installs its
-                // own card's tool.
-                var toolCapture = tool;
-                btn.Click += async (_, _) => await InstallToolClicked(toolCapture);
+                btn.Click += async (_, _) => await InstallToolClicked(tool);
                 Grid.SetColumn(btn, 1);
                 pickerRow.Children.Add(btn);
                 _installButtons[tool.Profile] = btn;
@@ -476,7 +473,7 @@ public partial class SetupPanel : UserControl
                         MinWidth = 90,
                         Margin = new Thickness(8, 0, 0, 0),
                     };
-                    removeBtn.Click += async (_, _) => await UninstallToolClicked(toolCapture);
+                    removeBtn.Click += async (_, _) => await UninstallToolClicked(tool);
                     Grid.SetColumn(removeBtn, 2);
                     pickerRow.Children.Add(removeBtn);
                     _uninstallButtons[tool.Profile] = removeBtn;

@@ -1,5 +1,3 @@
-using System.ServiceProcess;
-
 namespace BrabeRio;
 
 /// <summary>

@@ -297,14 +297,14 @@ public static class AutoInstaller
             var content = File.ReadAllText(settingsPath);
             // Gemini settings may carry comments and trailing commas, which the default parser
             // rejects; without these options a valid file would read as not wired.
-            var docOpts = new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true };
-            var root = System.Text.Json.Nodes.JsonNode.Parse(content, null, docOpts) as System.Text.Json.Nodes.JsonObject;
-            var hooks = root?["hooks"] as System.Text.Json.Nodes.JsonObject;
-            var beforeTool = hooks?["BeforeTool"] as System.Text.Json.Nodes.JsonArray;
+            var docOpts = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+            var root = JsonNode.Parse(content, null, docOpts) as JsonObject;
+            var hooks = root?["hooks"] as JsonObject;
+            var beforeTool = hooks?["BeforeTool"] as JsonArray;
             if (beforeTool == null) return false;
             foreach (var entry in beforeTool)
             {
-                var hs = entry?["hooks"] as System.Text.Json.Nodes.JsonArray;
+                var hs = entry?["hooks"] as JsonArray;
                 if (hs == null) continue;
                 foreach (var hook in hs)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.Versioning;
+using Alrolio.NetworkMonitor.Shared;
 
 namespace BrabeRio.Services;
 
@@ -21,20 +22,20 @@ public static class MachineConfigWriter
         {
             // A managed or enrolled machine is pinned to its own control plane: refuse
             // to write credentials that point anywhere else.
-            var enrolled = Alrolio.NetworkMonitor.Shared.DeviceIdentity.ReadEnrolled();
+            var enrolled = DeviceIdentity.ReadEnrolled();
             // A managed credential's URL takes precedence over the enrolled one.
-            string? pinnedUrl = Alrolio.NetworkMonitor.Shared.AlrolioConfig.IsManagedCredential
-                ? Alrolio.NetworkMonitor.Shared.AlrolioConfig.ResolveConnectCredentials().ApiUrl
+            string? pinnedUrl = AlrolioConfig.IsManagedCredential
+                ? AlrolioConfig.ResolveConnectCredentials().ApiUrl
                 : enrolled.HasValue ? enrolled.Value.ApiUrl : null;
             // The write is refused only when the machine is pinned to a non-empty URL. An unpinned
             // machine, or an empty pinned URL, accepts any apiUrl.
-            if ((Alrolio.NetworkMonitor.Shared.AlrolioConfig.IsManagedCredential || enrolled.HasValue)
+            if ((AlrolioConfig.IsManagedCredential || enrolled.HasValue)
                 && !string.IsNullOrEmpty(pinnedUrl)
-                && !Alrolio.NetworkMonitor.Shared.AlrolioConfig.SameControlplane(pinnedUrl, apiUrl))
+                && !AlrolioConfig.SameControlplane(pinnedUrl, apiUrl))
                 return false;
 
-            Directory.CreateDirectory(Alrolio.NetworkMonitor.Shared.PolicyPaths.MachinePolicyDir);
-            var path = Alrolio.NetworkMonitor.Shared.AlrolioConfig.MachineConfigPath;
+            Directory.CreateDirectory(PolicyPaths.MachinePolicyDir);
+            var path = AlrolioConfig.MachineConfigPath;
             // When the file is missing, this merges into empty text, so the first write produces a
             // file holding only this tool's table.
             var merged = MergeIni(File.Exists(path) ? File.ReadAllText(path) : "", tool, apiKey, apiUrl, agentSlug);
@@ -49,7 +50,7 @@ public static class MachineConfigWriter
         {
             // Only access denial falls back to the broker, and the request carries the current
             // user name. Every other failure returns false.
-            return Alrolio.NetworkMonitor.Shared.MachineConfigBroker.Submit(new Alrolio.NetworkMonitor.Shared.MachineConfigBroker.Request(
+            return MachineConfigBroker.Submit(new MachineConfigBroker.Request(
                 tool, apiKey, apiUrl, agentSlug, Environment.UserName));
         }
         catch
@@ -59,5 +60,5 @@ public static class MachineConfigWriter
     }
 
     internal static string MergeIni(string existing, string tool, string apiKey, string apiUrl, string agentSlug)
-        => Alrolio.NetworkMonitor.Shared.IniMerge.MergeTool(existing, tool, apiKey, apiUrl, agentSlug);
+        => IniMerge.MergeTool(existing, tool, apiKey, apiUrl, agentSlug);
 }

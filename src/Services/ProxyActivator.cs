@@ -37,7 +37,7 @@ public static class ProxyActivator
         if (CaptureSuppress.IsSuppressed())
         {
             _deadMisses = 0;
-            Alrolio.NetworkMonitor.Shared.UserProxy.Deactivate();
+            UserProxy.Deactivate();
             return null;
         }
         var hvci = HvciDetector.Detect();

@@ -23,14 +23,14 @@ public sealed class InstallStatus
     // "configured" to "authenticated."
     public HashSet<string> ProfilesWithApiKey { get; set; } = new();
 
-    // Legacy hooks — ''claude-code hook'' invocations that DON'T route through the
+    // Legacy hooks — "claude-code hook" invocations that DON'T route through the
     // bundled script (i.e. a separately-installed binary's hook entries). Detected
     // so the UI can warn the user about pre-existing legacy hooks that would
     // double-fire alongside the new one until removed.
     public bool LegacyHooksPresent { get; set; }
 
     // Retired-era bridge artifact: a ~/.claude/.mcp.json server whose command is
-    // ''wax''. Not removable from here (user-owned file). False means ''none found'',
+    // "wax". Not removable from here (user-owned file). False means "none found",
     // which includes the safe unparsable-file case.
     public bool LegacyMcpPresent { get; set; }
 
@@ -95,8 +95,8 @@ public static class InstallStatusReader
                 {
                     if (h is not JsonObject hook) continue;
                     var cmd = HookInstaller.CommandOf(hook);
-                    // Ours: the bundled script path, a ''claude-code hook'' route, or
-                    // the older ''wax-hook'' router wiring.
+                    // Ours: the bundled script path, a "claude-code hook" route, or
+                    // the older "wax-hook" router wiring.
                     if ((bundledPath != null && cmd.Contains(bundledPath, StringComparison.OrdinalIgnoreCase))
                         || cmd.Contains("claude-code hook", StringComparison.Ordinal)
                         || cmd.Contains("wax-hook", StringComparison.OrdinalIgnoreCase))  // ours regardless of marker
@@ -140,9 +140,9 @@ public static class InstallStatusReader
         return result;
     }
 
-    // Legacy hooks: a ''claude-code hook'' command that doesn't reference the bundled
-    // script. Legacy MCP: a ~/.claude/.mcp.json server whose command is ''wax''.
-    // Unparsable files count as ''none found''.
+    // Legacy hooks: a "claude-code hook" command that doesn't reference the bundled
+    // script. Legacy MCP: a ~/.claude/.mcp.json server whose command is "wax".
+    // Unparsable files count as "none found".
     public static (bool, bool) DetectLegacyArtifacts(string? bundledPath)
     {
         bool legacyHooks = false;

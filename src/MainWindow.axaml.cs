@@ -32,9 +32,8 @@ public partial class MainWindow : Window
         // swaps the Restore button for Re-enable.
         Services.CaptureSuppress.Suppress();
         UserProxy.Deactivate();
-        // 18444 is passed as given; it must match whatever UserEnv expects for the capture setup
-        // being undone.
-        UserEnv.Deactivate(18444);
+        // The port the auto-install loop's environment activator turns the capture env on with.
+        UserEnv.Deactivate(Services.EnvActivator.ProxyPort);
         RefreshBreakGlassUi();
     }
 

@@ -13,7 +13,7 @@ namespace BrabeRio.Services;
 [SupportedOSPlatform("windows")]
 public static class EnvActivator
 {
-    private const int ProxyPort = 18444;
+    internal const int ProxyPort = 18444;
     private const int DeadMissThreshold = 2;
 
     /// <summary>
